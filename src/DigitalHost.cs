@@ -105,9 +105,9 @@ public sealed class DigitalHost : IGuideHost
             });
         }
         var pageList = new JsonArray();
-        foreach (var page in pages.Pages)
-            if (pageById.ContainsKey(page.Id))
-                pageList.Add(new JsonObject { ["id"] = page.Id, ["section"] = page.Section, ["title"] = page.Title, ["subtitle"] = page.Subtitle });
+        // Each served page is listed under the id that Page answers to.
+        foreach (var (pageId, page) in pageById)
+            pageList.Add(new JsonObject { ["id"] = pageId, ["section"] = page.Section, ["title"] = page.Title, ["subtitle"] = page.Subtitle });
         return new JsonObject { ["guideYear"] = data.GuideYear, ["books"] = books, ["pages"] = pageList };
     }
 
