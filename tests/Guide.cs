@@ -30,6 +30,14 @@ sealed class Guide : IDisposable
         ? new OffsetHost(Offset(), Manager(product), Pages())
         : new DigitalHost(Digital(), Manager(product), Pages());
 
+    /// <summary>A host with this product's licence installed.</summary>
+    public IGuideHost Licensed(string product)
+    {
+        var host = Host(product);
+        Install(host, License(product));
+        return host;
+    }
+
     /// <summary>A licence signed with this guide's key, or with <paramref name="key"/>.</summary>
     public string License(string product, int year = 2027, string validThrough = "2027-12-31", string? payload = null, ECDsa? key = null)
     {

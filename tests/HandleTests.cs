@@ -43,8 +43,7 @@ public class HandleTests
     public void OffsetRequestsAnswerTheirOwnErrors()
     {
         using var guide = new Guide();
-        var host = guide.Host("offset");
-        Install(host, guide.License("offset"));
+        var host = guide.Licensed("offset");
         object Price(object level, double cpm, params double[] quantities) => new { tableId = 1, level, cpm, quantities };
 
         foreach (var method in new[] { "price", "standards", "page" }) Assert.Equal("Missing arguments.", Error(host, method));
@@ -66,8 +65,7 @@ public class HandleTests
     public void DigitalRequestsAnswerTheirOwnErrors()
     {
         using var guide = new Guide();
-        var host = guide.Host("digital");
-        Install(host, guide.License("digital"));
+        var host = guide.Licensed("digital");
 
         Assert.Equal("Missing arguments.", Error(host, "form"));
         Assert.Equal("Missing arguments.", Error(host, "page"));

@@ -37,8 +37,7 @@ public class JobTests
     public void OffsetCatalogListsSectionsTablesAndPages()
     {
         using var guide = new Guide();
-        var host = guide.Host("offset");
-        Install(host, guide.License("offset"));
+        var host = guide.Licensed("offset");
         var catalog = Call(host, "catalog")["result"]!;
         Assert.Equal(new[] { 2, 3, 1, 11, 12 }, catalog["sections"]!.AsArray().Select(s => (int)s!["id"]!));
         Assert.Equal(new[] { "budget-hours", "paper-sizes", "folding" }, Strings(catalog["pages"], "id"));
@@ -52,8 +51,7 @@ public class JobTests
     public void PriceGivesARowAQuantityAndTheAdditionalThousand()
     {
         using var guide = new Guide();
-        var host = guide.Host("offset");
-        Install(host, guide.License("offset"));
+        var host = guide.Licensed("offset");
         var result = Call(host, "price", new { tableId = 1, level = "X", cpm = 20, quantities = new[] { 24000, 25000 } })["result"]!;
         var rows = result["rows"]!.AsArray();
         Assert.Equal(new[] { 24000.0, 25000 }, rows.Select(r => (double)r!["quantity"]!));
@@ -68,8 +66,7 @@ public class JobTests
     public void StandardsGiveATablesEstimatingStandards()
     {
         using var guide = new Guide();
-        var host = guide.Host("offset");
-        Install(host, guide.License("offset"));
+        var host = guide.Licensed("offset");
         var result = Call(host, "standards", new { tableId = 2 })["result"]!;
         Assert.Equal((20.0, 10.0, 2, 5000.0, 0.75, 150.0),
             ((double)result["pressSetup"]!, (double)result["plateSetup"]!, (int)result["plates"]!, (double)result["iph"]!,
@@ -85,8 +82,7 @@ public class JobTests
     public void OffsetPageGivesOneLevelsRowsWithItsArt()
     {
         using var guide = new Guide();
-        var host = guide.Host("offset");
-        Install(host, guide.License("offset"));
+        var host = guide.Licensed("offset");
         var result = Call(host, "page", new { id = "folding", level = "Y" })["result"]!;
         Assert.Equal("[[\"Half fold\",14],[\"Tri-fold\",17.5]]", result["rows"]!.ToJsonString());
         Assert.Null(result["art"]);
@@ -97,8 +93,7 @@ public class JobTests
     public void DigitalCatalogListsBooksAndTheServedPages()
     {
         using var guide = new Guide();
-        var host = guide.Host("digital");
-        Install(host, guide.License("digital"));
+        var host = guide.Licensed("digital");
         var catalog = Call(host, "catalog")["result"]!;
         var books = catalog["books"]!.AsArray();
         Assert.Equal(new[] { "flyers", "cards" }, Strings(books, "id"));
@@ -112,8 +107,7 @@ public class JobTests
     public void FormGivesTheAreaAndCells()
     {
         using var guide = new Guide();
-        var host = guide.Host("digital");
-        Install(host, guide.License("digital"));
+        var host = guide.Licensed("digital");
         var result = Call(host, "form", new { book = "flyers", level = "Y", cost = 20, form = 0 })["result"]!;
         Assert.Equal("[1,1,3,3]", result["area"]!.ToJsonString());
         // Y: (12 + 20 x 0.25) x 1.05 growth = 17.85, and the setup of 15 in cents.
@@ -125,8 +119,7 @@ public class JobTests
     public void DigitalPageServesSection11AndTheCostIndicators()
     {
         using var guide = new Guide();
-        var host = guide.Host("digital");
-        Install(host, guide.License("digital"));
+        var host = guide.Licensed("digital");
         var page = Call(host, "page", new { id = "paper-sizes", level = "Z" })["result"]!;
         Assert.Equal(("[[\"Letter\",4],[\"Legal\",3]]", "paper-sizes.png"), (page["rows"]!.ToJsonString(), (string)page["art"]!));
         var indicators = Call(host, "page", new { id = "cost-indicators", level = "X" })["result"]!;
