@@ -179,7 +179,7 @@ public static class OffsetEngine
         else
         {
             row.AddClo = Round(row.AddReg - 9, 2);
-            row.FourReg = Round(row.TwoReg + row.AddReg, 2);
+            row.FourReg = Round(row.TwoReg + 2 * row.AddReg, 2);
             row.FourClo = Math.Abs(Round(row.TwoReg + 2 * row.AddReg, 2));
         }
         row.EstStd = EstimatingStandard(q, T);
@@ -507,10 +507,10 @@ public static class OffsetEngine
     {
         var S = new State();
         int parts = C.T.Parts > 0 ? C.T.Parts : 1;
-        // Beyond 20,000 × parts for multi-part tables, or 25,000 otherwise, multi-pass and closer
+        // Beyond 20,000 for multi-part tables, or 25,000 otherwise, multi-pass and closer
         // prices extend the line through the prices at 10,000 and that threshold. Both PrtCalc
         // calls share one State, so the second starts with the values the first left.
-        double q25000 = parts > 1 ? 20000 * parts : 25000;
+        double q25000 = parts > 1 ? 20000 : 25000;
         if ((reg > 1 || closer > 0) && q > q25000)
         {
             double fwd = PrtCalc(10000, reg, closer, pps, C, S);

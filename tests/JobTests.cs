@@ -60,6 +60,10 @@ public class JobTests
         var thousand = result["additionalThousand"]!;
         Assert.Equal(15, (double)thousand["crash"]!);
         Assert.Equal(OffsetEngine.Round((double)rows[1]!["onePass"]! - (double)rows[0]!["onePass"]!, 2), (double)thousand["onePass"]!);
+        // Two passes of two-part sets beyond the 20,000 cap lie on the line through 10,000 and 20,000.
+        var sets = Call(host, "price", new { tableId = 2, level = "X", cpm = 30, quantities = new[] { 10000, 20000, 22000 } })["result"]!["rows"]!;
+        var twoReg = sets.AsArray().Select(r => (double)r!["twoReg"]!).ToArray();
+        Assert.Equal(twoReg[1] + (twoReg[1] - twoReg[0]) / 5, twoReg[2], 0.012);
     }
 
     [Fact]

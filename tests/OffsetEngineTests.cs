@@ -55,7 +55,7 @@ public class OffsetEngineTests
         Assert.Equal(OffsetEngine.Round(one.AddClo * 3 + one.OnePass, 2), one.FourClo);
         var two = OffsetEngine.PriceRow(data.Tables[1].Params, Level.Y, 30, 5000);
         Assert.Equal(OffsetEngine.Round(two.AddReg - 9, 2), two.AddClo);
-        Assert.Equal(OffsetEngine.Round(two.TwoReg + two.AddReg, 2), two.FourReg);
+        Assert.Equal(OffsetEngine.Round(two.TwoReg + 2 * two.AddReg, 2), two.FourReg);
         Assert.Equal(OffsetEngine.Round(two.TwoReg + 2 * two.AddReg, 2), two.FourClo);
     }
 
