@@ -10,14 +10,3 @@ public enum Level
     Y,
     Z,
 }
-
-/// <summary>The standing of the installed licence.</summary>
-public enum LicenseStatus
-{
-    Valid,
-    Missing,
-    Invalid,
-    WrongProduct,
-    WrongYear,
-    Expired,
-}
