@@ -296,8 +296,9 @@ public static class OffsetEngine
     private static double Interpol(double q, double low, double high, double lowV, double highV, State S)
     {
         double fraction = (q - low) / (high - low);
-        // With I61 at 1.4, I62 at 1.2 and a fraction of 0.25, the interpolated markup I69 is 1.35.
-        if (S.I62 != 0) S.I69 = S.I61 - (S.I61 - S.I62) * fraction;
+        // With a first markup of 1.4, a latest of 1.2 and a fraction of 0.25, the interpolated
+        // markup is 1.35.
+        if (S.LatestMarkup != 0) S.InterpolatedMarkup = S.FirstMarkup - (S.FirstMarkup - S.LatestMarkup) * fraction;
         return lowV + fraction * (highV - lowV);
     }
 
@@ -328,7 +329,7 @@ public static class OffsetEngine
     /// <summary>
     /// The price of one pass: marked-up paper, press time at the hourly rate over the
     /// overhead percentage, and setup, all times the total-cost markup. The first markup
-    /// factor met is kept in I61, later ones in I62.
+    /// factor met is kept in FirstMarkup, later ones in LatestMarkup.
     /// </summary>
     private static double CalcRet(double q, Ctx C, State S)
     {
@@ -340,10 +341,10 @@ public static class OffsetEngine
         double press = q / t.Iph * (C.Bhr / (ByQuantity(q, t.Overcap, OverheadEdges) / 100));
         double cost = paper * (1 + PaperMarkupPct(paper, t) / 100) + press + SetupCost(C);
         double markup = 1 + ByValue(cost, t.Tcm) / 100;
-        // I61 keeps the first markup met. I62 is overwritten by every later one, so it holds the
-        // most recent.
-        if (S.I61 == 0) S.I61 = markup;
-        else S.I62 = markup;
+        // FirstMarkup keeps the first markup met. LatestMarkup is overwritten by every later one, so
+        // it holds the most recent.
+        if (S.FirstMarkup == 0) S.FirstMarkup = markup;
+        else S.LatestMarkup = markup;
         return cost * markup;
     }
 
@@ -383,11 +384,11 @@ public static class OffsetEngine
             if (inQ > edges[i] && inQ < edges[i + 1])
             {
                 // The bracketing pair is kept for TwoPass and for the cutting cost in PrtCalc.
-                S.I88 = edges[i];
-                S.I89 = edges[i + 1];
-                S.I86 = CalcRet(edges[i] * parts, C, S);
-                S.I87 = CalcRet(edges[i + 1] * parts, C, S);
-                return Interpol(inQ, edges[i], edges[i + 1], S.I86, S.I87, S);
+                S.LowQuantity = edges[i];
+                S.HighQuantity = edges[i + 1];
+                S.LowPrice = CalcRet(edges[i] * parts, C, S);
+                S.HighPrice = CalcRet(edges[i + 1] * parts, C, S);
+                return Interpol(inQ, edges[i], edges[i + 1], S.LowPrice, S.HighPrice, S);
             }
         }
         return 0;
@@ -404,14 +405,14 @@ public static class OffsetEngine
         {
             // Several parts: when the tier chain interpolated, the pair prices are turned into
             // two-pass prices and interpolated again.
-            if (S.I88 != 0)
+            if (S.LowQuantity != 0)
             {
-                // I88 is set only when ProcRange interpolated. Each pair price is doubled less one
-                // set of paper before interpolating again.
-                S.I86 = S.I86 * 2 - PaperMarkedUp(S.I88 * parts, C);
-                S.I87 = S.I87 * 2 - PaperMarkedUp(S.I89 * parts, C);
+                // LowQuantity is set only when ProcRange interpolated. Each pair price is doubled less
+                // one set of paper before interpolating again.
+                S.LowPrice = S.LowPrice * 2 - PaperMarkedUp(S.LowQuantity * parts, C);
+                S.HighPrice = S.HighPrice * 2 - PaperMarkedUp(S.HighQuantity * parts, C);
                 // Divided back by parts because the pair quantities are runs, not sheets.
-                return Interpol(q / parts, S.I88, S.I89, S.I86, S.I87, S);
+                return Interpol(q / parts, S.LowQuantity, S.HighQuantity, S.LowPrice, S.HighPrice, S);
             }
             return 2 * it - PaperMarkedUp(q, C);
         }
@@ -456,12 +457,12 @@ public static class OffsetEngine
         {
             // Several parts: the set-up and per-thousand cutting cost, marked up, on the run
             // and on the bracketing pair.
-            if (S.I69 == 0) S.I69 = S.I61;
+            if (S.InterpolatedMarkup == 0) S.InterpolatedMarkup = S.FirstMarkup;
             // The run's cutting cost takes the interpolated markup when one exists, else the first
             // markup. The ends of the pair take the markups met when they were priced.
-            q += (up[0] + upc[0] * (inQ * parts / 1000)) * S.I69;
-            S.I86 += (up[0] + upc[0] * (S.I88 * parts / 1000)) * S.I61;
-            S.I87 += (up[0] + upc[0] * (S.I89 * parts / 1000)) * S.I62;
+            q += (up[0] + upc[0] * (inQ * parts / 1000)) * S.InterpolatedMarkup;
+            S.LowPrice += (up[0] + upc[0] * (S.LowQuantity * parts / 1000)) * S.FirstMarkup;
+            S.HighPrice += (up[0] + upc[0] * (S.HighQuantity * parts / 1000)) * S.LatestMarkup;
         }
 
         double r = 0, c = 0;
@@ -544,11 +545,10 @@ public static class OffsetEngine
     private sealed class State
     {
         /// <summary>
-        /// A fresh State is created per Calc. I61 is the first markup, I62 the latest, I69 the
-        /// interpolated one, and I86/I87 and I88/I89 are the prices and quantities of the
-        /// bracketing pair.
+        /// A fresh State is created per Calc. LowPrice/HighPrice and LowQuantity/HighQuantity are
+        /// the prices and quantities of the bracketing pair.
         /// </summary>
-        public double I61, I62, I69, I86, I87, I88, I89;
+        public double FirstMarkup, LatestMarkup, InterpolatedMarkup, LowPrice, HighPrice, LowQuantity, HighQuantity;
     }
 
     /// <summary>The table, price level, hourly rate and paper cost of one pricing request.</summary>
