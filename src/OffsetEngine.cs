@@ -511,12 +511,12 @@ public static class OffsetEngine
         // Beyond 20,000 for multi-part tables, or 25,000 otherwise, multi-pass and closer
         // prices extend the line through the prices at 10,000 and that threshold. Both PrtCalc
         // calls share one State, so the second starts with the values the first left.
-        double q25000 = parts > 1 ? 20000 : 25000;
-        if ((reg > 1 || closer > 0) && q > q25000)
+        double cap = parts > 1 ? 20000 : 25000;
+        if ((reg > 1 || closer > 0) && q > cap)
         {
-            double fwd = PrtCalc(10000, reg, closer, pps, C, S);
-            double rev = PrtCalc(q25000, reg, closer, pps, C, S);
-            return (rev - fwd) / (q25000 - 10000) * (q - q25000) + rev;
+            double at10000 = PrtCalc(10000, reg, closer, pps, C, S);
+            double atCap = PrtCalc(cap, reg, closer, pps, C, S);
+            return (atCap - at10000) / (cap - 10000) * (q - cap) + atCap;
         }
         return PrtCalc(q, reg, closer, pps, C, S);
     }
