@@ -33,7 +33,7 @@ public sealed class TableParams
     public int Plates = 1;
     public Plate Plate = new();
     public double[] Tcm;
-    public double TwoColor;
+    public double AdditionalSheets;
     /// <summary>
     /// Indexed by price level. Each inner array holds the 1-up to 4-up costs in slots 0 to 3.
     /// </summary>
@@ -134,7 +134,7 @@ public static class OffsetEngine
             Plates = T.Plates,
             Iph = T.Iph,
             ProductionFactor = ProductionFactor,
-            AdditionalSheets = T.TwoColor,
+            AdditionalSheets = T.AdditionalSheets,
         };
 
         foreach (var qty in StandardQuantities)
@@ -170,7 +170,7 @@ public static class OffsetEngine
         row.AddReg = Round(row.TwoReg - row.OnePass, 2);
         // Without additional sheets the closer is priced as its own run. Otherwise the closer and
         // four-pass columns derive from the two-pass figures.
-        if (T.TwoColor == 0)
+        if (T.AdditionalSheets == 0)
         {
             row.AddClo = Round(Calc(q, 1, 1, 1, C) - row.OnePass, 2);
             row.FourReg = Round(row.OnePass + row.AddReg * 3, 2);
@@ -336,7 +336,7 @@ public static class OffsetEngine
         var t = C.T;
         double cpm = C.Cpm == 0 ? 1 : C.Cpm;
         // Additional sheets are bought on every pass but do not move the spoilage band.
-        double paper = (q + t.TwoColor) / 1000 * cpm * (1 + ByQuantity(q, t.Spoil, SpoilEdges) / 100);
+        double paper = (q + t.AdditionalSheets) / 1000 * cpm * (1 + ByQuantity(q, t.Spoil, SpoilEdges) / 100);
         // The overhead percentage divides the rate, so at 80 the hour is charged at rate / 0.8.
         double press = q / t.Iph * (C.Bhr / (ByQuantity(q, t.Overcap, OverheadEdges) / 100));
         double cost = paper * (1 + PaperMarkupPct(paper, t) / 100) + press + SetupCost(C);

@@ -95,7 +95,7 @@ public sealed class PricingData
             Overcap = Doubles(t.GetProperty("overcap")),
             PaperMu = Doubles(t.GetProperty("papermu")),
             Tcm = Doubles(t.GetProperty("tcm")),
-            TwoColor = t.GetProperty("twoColor").GetDouble(),
+            AdditionalSheets = t.GetProperty("twoColor").GetDouble(),
             UpSet = ByLevel(t.GetProperty("upSet"), Doubles),
             UpCut = ByLevel(t.GetProperty("upCut"), Doubles),
             PaperCosts = Doubles(t.GetProperty("paperCosts")),

@@ -47,7 +47,7 @@ public class OffsetEngineTests
     }
 
     [Fact]
-    public void TwoColorZeroPricesTheCloserAsItsOwnRun()
+    public void NoAdditionalSheetsPricesTheCloserAsItsOwnRun()
     {
         var data = Offset();
         var one = OffsetEngine.PriceRow(data.Tables[0].Params, Level.Y, 30, 5000);
