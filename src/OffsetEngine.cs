@@ -432,10 +432,9 @@ public static class OffsetEngine
             return (q - 25000) / 1000 * AddlPerM(r2, r3, 10000, 25000) + r3;
         }
 
-        double[] e = { 50, 100, 500, 1000, 5000, 10000, 25000 };
-        for (int i = 0; i < e.Length - 1; i++)
-            if (q > e[i] && q < e[i + 1])
-                return 2 * it - Interpol(q, e[i], e[i + 1], PaperMarkedUp(e[i], C), PaperMarkedUp(e[i + 1], C), S);
+        for (int i = 0; i < Breaks.Length - 1; i++)
+            if (q > Breaks[i] && q < Breaks[i + 1])
+                return 2 * it - Interpol(q, Breaks[i], Breaks[i + 1], PaperMarkedUp(Breaks[i], C), PaperMarkedUp(Breaks[i + 1], C), S);
         return 2 * it;
     }
 
