@@ -89,7 +89,7 @@ public sealed class DigitalData
                 Costs = Doubles(bookElement.GetProperty("costs")),
                 VariantOf = Lists(bookElement.GetProperty("variantOf")),
                 FormatOf = Lists(bookElement.GetProperty("formatOf")),
-                Formats = new List<string>(from f in bookElement.GetProperty("formats").EnumerateArray() select f.GetString()!).ToArray()
+                Formats = (from f in bookElement.GetProperty("formats").EnumerateArray() select f.GetString()!).ToArray()
             };
             foreach (var variantElement in bookElement.GetProperty("variants").EnumerateArray())
             {
