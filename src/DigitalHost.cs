@@ -43,16 +43,16 @@ public sealed class DigitalHost : IGuideHost
     {
         // Only Missing and Invalid hide the holder's details. Expired, WrongYear and WrongProduct
         // still report the name and dates.
-        var valid = info.Status != LicenseStatus.Missing && info.Status != LicenseStatus.Invalid;
+        var known = info.Status != LicenseStatus.Missing && info.Status != LicenseStatus.Invalid;
         return new JsonObject
         {
             ["status"] = char.ToLowerInvariant(info.Status.ToString()[0]) + info.Status.ToString()[1..],
             ["guideYear"] = data.GuideYear,
-            ["name"] = valid ? info.Name : "",
-            ["company"] = valid ? info.Company : "",
-            ["licenseYear"] = valid ? info.Year : 0,
-            ["validThrough"] = valid ? info.ValidThrough.ToString("yyyy-MM-dd") : "",
-            ["daysLeft"] = valid ? info.DaysLeft(license.Today()) : 0
+            ["name"] = known ? info.Name : "",
+            ["company"] = known ? info.Company : "",
+            ["licenseYear"] = known ? info.Year : 0,
+            ["validThrough"] = known ? info.ValidThrough.ToString("yyyy-MM-dd") : "",
+            ["daysLeft"] = known ? info.DaysLeft(license.Today()) : 0
         };
     }
 
