@@ -398,7 +398,7 @@ public static class OffsetEngine
     /// Prices two regular passes: twice the one-pass price less the paper, which is bought
     /// only once.
     /// </summary>
-    private static double TwoPass(double it, double q, Ctx C, State S)
+    private static double TwoPass(double onePass, double q, Ctx C, State S)
     {
         int parts = C.T.Parts;
         if (parts > 1)
@@ -414,28 +414,28 @@ public static class OffsetEngine
                 // Divided back by parts because the pair quantities are runs, not sheets.
                 return Interpol(q / parts, S.LowQuantity, S.HighQuantity, S.LowPrice, S.HighPrice, S);
             }
-            return 2 * it - PaperMarkedUp(q, C);
+            return 2 * onePass - PaperMarkedUp(q, C);
         }
 
         // The paper removed follows the same breakpoints and interpolation as the price, so the
         // deduction matches what the price contains.
         int inQ = (int)Math.Truncate(q);
         if (Array.IndexOf(Breaks, inQ) >= 0 || q < 50)
-            return 2 * it - PaperMarkedUp(q, C);
+            return 2 * onePass - PaperMarkedUp(q, C);
 
         if (q > 25000)
         {
             double r1 = PaperMarkedUp(25000, C);
             double r1i = Interpol(q, 10000, 25000, PaperMarkedUp(10000, C), r1, S);
-            double r2 = 2 * it - r1i;
-            double r3 = 2 * it - r1;
+            double r2 = 2 * onePass - r1i;
+            double r3 = 2 * onePass - r1;
             return (q - 25000) / 1000 * AddlPerM(r2, r3, 10000, 25000) + r3;
         }
 
         for (int i = 0; i < Breaks.Length - 1; i++)
             if (q > Breaks[i] && q < Breaks[i + 1])
-                return 2 * it - Interpol(q, Breaks[i], Breaks[i + 1], PaperMarkedUp(Breaks[i], C), PaperMarkedUp(Breaks[i + 1], C), S);
-        return 2 * it;
+                return 2 * onePass - Interpol(q, Breaks[i], Breaks[i + 1], PaperMarkedUp(Breaks[i], C), PaperMarkedUp(Breaks[i + 1], C), S);
+        return 2 * onePass;
     }
 
     /// <summary>
@@ -490,10 +490,10 @@ public static class OffsetEngine
             int slot = Math.Min(pps, 4) - 1;
             double upCost = up[slot];
             double upCut = upc[slot];
-            double scoreFactor = pps >= 4 ? pps / 4.0 : 1;
+            double upScale = pps >= 4 ? pps / 4.0 : 1;
             // The cutting charge is at least 3. A non-positive result keeps the unadjusted price.
-            double panoPrice = Round(q, 2) + upCost * scoreFactor + Math.Max(upCut * scoreFactor * (inQ * parts / 1000), 3);
-            if (panoPrice > 0) q = panoPrice;
+            double upPrice = Round(q, 2) + upCost * upScale + Math.Max(upCut * upScale * (inQ * parts / 1000), 3);
+            if (upPrice > 0) q = upPrice;
         }
 
         return Round(q, 2);
